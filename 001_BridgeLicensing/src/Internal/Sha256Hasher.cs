@@ -10,7 +10,7 @@ namespace Bridge.Licensing.Internal
         {
             using (HashAlgorithm algorithm = CreateAlgorithm())
             {
-                byte[] input = Encoding.UTF8.GetBytes(text + ai.ResourceStrings.HashSalt());
+                byte[] input = Encoding.UTF8.GetBytes(text + ResourceStrings.HashSalt());
                 byte[] hash = algorithm.ComputeHash(input);
                 string result = Convert.ToBase64String(hash);
 

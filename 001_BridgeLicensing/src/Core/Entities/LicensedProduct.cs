@@ -1,0 +1,8 @@
+namespace Bridge.Licensing.Core.Entities
+{
+    public enum LicensedProduct
+    {
+        Aspect,
+        Test
+    }
+}

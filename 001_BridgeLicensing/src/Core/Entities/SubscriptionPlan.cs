@@ -1,0 +1,7 @@
+namespace Bridge.Licensing.Core.Entities
+{
+    public enum SubscriptionPlan
+    {
+        Community
+    }
+}

@@ -1,0 +1,7 @@
+namespace Bridge.Licensing.Core.Requests
+{
+    public interface IResponse
+    {
+        object Data { get; set; }
+    }
+}

@@ -1,0 +1,11 @@
+namespace Bridge.Licensing
+{
+    public interface ILicensedItem
+    {
+        bool Demand();
+
+        string GetPlanName();
+
+        int GetLimit();
+    }
+}
