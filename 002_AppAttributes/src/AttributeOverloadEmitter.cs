@@ -12,7 +12,7 @@ namespace App.Attributes {
         }
 
         ///<inheritdoc />
-        public override IEnumerable<string> CollectNames() {
+        public override IEnumerable<string> Generate() {
             List<string> junk = new List<string>();
 
             this.CollectOverloads(junk, this.GetEmitter().GetTypeDefinition());
@@ -21,17 +21,17 @@ namespace App.Attributes {
         }
 
         /// <summary>"classInit" format.</summary>
-        protected override string RenderAttribute(AttributeContext asp, EntityDeclaration mem, string refJs, string classStatement) {
-            string classInit = asp.GetInitCode() ?? asp.GetName();
+        protected override string RenderAttribute(AttributeEntry asp, EntityDeclaration mem, string refJs, string classStatement) {
+            string classInit = asp.GetAlias() ?? asp.GetName();
             // Add extra static items?
-            if (classStatement.Length > 0 && asp.GetStatementFormat() != null) {
-                return string.Format(asp.GetStatementFormat(), classInit, Keys.FormatOpening(), Keys.FormatSeparator(), refJs, classStatement, Keys.FormatClosing());
+            if (classStatement.Length > 0 && asp.GetArgumentsFormat() != null) {
+                return string.Format(asp.GetArgumentsFormat(), classInit, Keys.FormatOpening(), Keys.FormatSeparator(), refJs, classStatement, Keys.FormatClosing());
             }
             return string.Format(asp.GetFormat(), classInit, Keys.FormatOpening(), Keys.FormatSeparator(), refJs, Keys.FormatClosing());
         }
 
         /// <summary>"classInit" internal format for a member.</summary>
-        protected virtual string BuildMemberName(AttributeContext asp, EntityDeclaration mem, IMember near) {
+        protected virtual string BuildMemberName(AttributeEntry asp, EntityDeclaration mem, IMember near) {
             string overlStr = mem.Name;
             string classInit = Keys.EmptyInit();
 
@@ -98,7 +98,7 @@ namespace App.Attributes {
             var bloc = this.GetConstructorBlock();
             var aspects = this.GetTranslator().GetAttributeMap();
             var usedNames = new List<string>();
-            var found = new List<AttributeContext>();
+            var found = new List<AttributeEntry>();
 
             this.FindAttributes(this.GetEmitter().GetTypeDefinition(), tDef, found);
             foreach (var asp in found) {
@@ -114,7 +114,7 @@ namespace App.Attributes {
                 var ifs = aspects[key];
                 ifs.Sort((e, f) => e.GetOrder().CompareTo(f.GetOrder()));
                 foreach (var asp in ifs) {
-                    if (asp.AppliesTo(this.GetEmitter()) == false) {
+                    if (asp.AppliesToInit(this.GetEmitter()) == false) {
                         continue;
                     }
                     if (this.TryEmitMember(asp, bloc.TypeInfo.TypeDeclaration, usedNames, jun)) {
@@ -124,7 +124,7 @@ namespace App.Attributes {
             }
         }
 
-        protected virtual bool TryAddName(AttributeContext asp, List<string> jun) {
+        protected virtual bool TryAddName(AttributeEntry asp, List<string> jun) {
             if (asp.IsExclusive()) {
                 jun.Add(asp.GetName());
                 return true;
@@ -139,7 +139,7 @@ namespace App.Attributes {
             return false;
         }
 
-        protected virtual bool TryEmitMember(AttributeContext asp, EntityDeclaration mem, List<string> usedNames, List<string> junk) {
+        protected virtual bool TryEmitMember(AttributeEntry asp, EntityDeclaration mem, List<string> usedNames, List<string> junk) {
             // Don't repeat same aspects:
 
             if (usedNames.Contains(asp.GetName())) {
@@ -198,12 +198,12 @@ namespace App.Attributes {
         }
 
         /// <summary>Collect aspects from the class and its base classes.</summary>
-        protected virtual void FindAttributes(TypeDefinition self, TypeDefinition initial, List<AttributeContext> aspects) {
+        protected virtual void FindAttributes(TypeDefinition self, TypeDefinition initial, List<AttributeEntry> aspects) {
             // Class level:
             if (self.CustomAttributes.Count > 0) {
                 foreach (var cusAttr in self.CustomAttributes) {
                     if (AttributeHelper.IsAspectType(cusAttr.AttributeType, this.GetEmitter())) {
-                        var asp = AttributeHelper.CreateContext(cusAttr, this.GetEmitter(), this.GetTranslator(), System.AttributeTargets.Class, initial.FullName);
+                        var asp = AttributeHelper.CreateEntry(cusAttr, this.GetEmitter(), this.GetTranslator(), System.AttributeTargets.Class, initial.FullName);
                         if (self.FullName == initial.FullName || asp.GetVisibility() == Visibility.Global || asp.GetVisibility() == Visibility.Local) {
                             aspects.Add(asp);
                             return;

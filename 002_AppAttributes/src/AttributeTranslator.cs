@@ -12,7 +12,9 @@ namespace App.Attributes
         private IConstructorBlock constructorBlock;
         private AttributeInjectionPlugin translator;
 
-        protected abstract string RenderAttribute(AttributeContext context, EntityDeclaration declaration, string positionalArguments, string namedArguments);
+        public abstract IEnumerable<string> Generate();
+
+        protected abstract string RenderAttribute(AttributeEntry context, EntityDeclaration declaration, string positionalArguments, string namedArguments);
 
         public AttributeTranslator(IConstructorBlock block, AttributeInjectionPlugin plugin) : base(block.Emitter)
         {
@@ -40,7 +42,7 @@ namespace App.Attributes
             translator = plugin;
         }
 
-        protected virtual string RequireAspect(AttributeContext context, EntityDeclaration declaration, string code)
+        protected virtual string RequireAspect(AttributeEntry context, EntityDeclaration declaration, string code)
         {
             if (GetTranslator().GetLicense().Aspect == null)
             {
@@ -62,7 +64,7 @@ namespace App.Attributes
             return code;
         }
 
-        protected virtual AttributeItem CreateAttribute(AttributeContext context, EntityDeclaration declaration, bool? isSetter = default(bool?))
+        protected virtual AttributeItem CreateAttribute(AttributeEntry context, EntityDeclaration declaration, bool? isSetter = default(bool?))
         {
             if (ShouldApply(context, declaration, isSetter))
             {
@@ -124,7 +126,7 @@ namespace App.Attributes
             return other => other.GetContext().GetName().Equals(target.GetContext().GetName()) && target.GetContext().GetParameters().Count == other.GetContext().GetParameters().Count && !target.GetContext().GetParameters().Except(other.GetContext().GetParameters()).Any();
         }
 
-        protected virtual bool ShouldApply(AttributeContext context, EntityDeclaration declaration, bool? isSetter)
+        protected virtual bool ShouldApply(AttributeEntry context, EntityDeclaration declaration, bool? isSetter)
         {
             MemberSelector memberSelector = context.GetMemberSelector();
             string memberPattern = context.GetMemberPattern();
@@ -148,7 +150,7 @@ namespace App.Attributes
             return AttributeHelper.Matches(memberSelector, declaration, GetEmitter(), isSetter) && AttributeHelper.Matches(typeSelector, GetEmitter().TypeInfo.TypeDeclaration, GetEmitter(), isSetter) && AttributeHelper.Matches(memberPattern, memberName) && AttributeHelper.Matches(typePattern, typeName);
         }
 
-        protected virtual string BuildNamedArguments(AttributeContext context)
+        protected virtual string BuildNamedArguments(AttributeEntry context)
         {
             string result = Metadata.AttributeKeys.GetEmpty();
 
@@ -187,7 +189,7 @@ namespace App.Attributes
             return result;
         }
 
-        protected virtual string BuildPositionalArguments(AttributeContext context)
+        protected virtual string BuildPositionalArguments(AttributeEntry context)
         {
             string s = Metadata.AttributeKeys.GetEmpty();
 

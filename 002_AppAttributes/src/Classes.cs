@@ -40,7 +40,7 @@ namespace App.Attributes
         {
         }
 
-        public override IEnumerable<string> GetPropertyInjectors()
+        public override IEnumerable<string> Generate()
         {
             IConstructorBlock block = base.GetConstructorBlock();
             var properties = block.StaticBlock ? block.TypeInfo.StaticProperties : block.TypeInfo.InstanceProperties;
@@ -141,7 +141,7 @@ namespace App.Attributes
                 bool flag2 = item != null;
                 if (flag2)
                 {
-                    bool flag3 = item.GetText() != null && item.GetText().Length > 0;
+                    bool flag3 = item.GetCode() != null && item.GetCode().Length > 0;
                     if (flag3)
                     {
                         items.Add(item);
@@ -154,7 +154,7 @@ namespace App.Attributes
                 bool flag4 = item2 != null;
                 if (flag4)
                 {
-                    bool flag5 = item2.GetText() != null && item2.GetText().Length > 0;
+                    bool flag5 = item2.GetCode() != null && item2.GetCode().Length > 0;
                     if (flag5)
                     {
                         items.Add(item2);
@@ -301,7 +301,7 @@ namespace App.Attributes
         {
         }
 
-        public override IEnumerable<string> GetTypeInjectors()
+        public override IEnumerable<string> Generate()
         {
             List<string> list = new List<string>();
             bool flag = !this.GetConstructorBlock().StaticBlock;
@@ -347,7 +347,7 @@ namespace App.Attributes
                 bool flag = item != null;
                 if (flag)
                 {
-                    bool flag2 = item.GetText() != null && item.GetText().Length > 0;
+                    bool flag2 = item.GetCode() != null && item.GetCode().Length > 0;
                     if (flag2)
                     {
                         list2.Add(item);
@@ -375,7 +375,7 @@ namespace App.Attributes
                             bool flag5 = item2 != null;
                             if (flag5)
                             {
-                                bool flag6 = item2.GetText() != null && item2.GetText().Length > 0;
+                                bool flag6 = item2.GetCode() != null && item2.GetCode().Length > 0;
                                 if (flag6)
                                 {
                                     list2.Add(item2);
@@ -616,12 +616,12 @@ namespace App.Attributes
                         this.SetSeenAssemblies(new HashSet<string>());
                         this.SetAssemblyFullName(assemblyDefinition.FullName);
                     }
-                    IEnumerable<string> enumerable = new MethodAttributeWriter(block, this).CollectMethodAttributes();
-                    IEnumerable<string> enumerable2 = new MemberAttributeEmitter(block, this).BuildAttributeLines();
-                    IEnumerable<string> enumerable3 = new PropertyInjector(block, this).GetPropertyInjectors();
-                    IEnumerable<string> enumerable4 = new FieldAttributeWriter(block, this).CollectFieldAttributes();
-                    IEnumerable<string> enumerable5 = new TypeInjector(block, this).GetTypeInjectors();
-                    IEnumerable<string> enumerable6 = new AttributeOverloadEmitter(block, this).CollectNames();
+                    IEnumerable<string> enumerable = new MethodAttributeWriter(block, this).Generate();
+                    IEnumerable<string> enumerable2 = new MemberAttributeEmitter(block, this).Generate();
+                    IEnumerable<string> enumerable3 = new PropertyInjector(block, this).Generate();
+                    IEnumerable<string> enumerable4 = new FieldAttributeWriter(block, this).Generate();
+                    IEnumerable<string> enumerable5 = new TypeInjector(block, this).Generate();
+                    IEnumerable<string> enumerable6 = new AttributeOverloadEmitter(block, this).Generate();
                     this.cachedInjectors = enumerable.Concat(enumerable5).Concat(enumerable2).Concat(enumerable3).Concat(enumerable4).Concat(enumerable6);
                     result = this.cachedInjectors;
                 }

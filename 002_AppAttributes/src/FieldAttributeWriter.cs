@@ -48,7 +48,7 @@ namespace App.Attributes
                         if (AttributeHelper.IsFieldAttribute(attribute.AttributeType))
                         {
                             var name = fd.Name;
-                            var ai = AttributeHelper.GetAttributeInfo(attribute, this.GetEmitter(), this.GetTranslator(), AttributeTargets.Field, name);
+                            var ai = AttributeHelper.CreateEntry(attribute, this.GetEmitter(), this.GetTranslator(), AttributeTargets.Field, name);
                             attrList.Add(ai);
                         }
                     }
@@ -69,7 +69,7 @@ namespace App.Attributes
 
             var exprs = new List<AttributeItem>();
             
-            attrList.Sort((a, b) => a.GetPosition().CompareTo(b.GetPosition()));
+            attrList.Sort((a, b) => a.GetOrder().CompareTo(b.GetOrder()));
 
             foreach (var ai in attrList)
             {
@@ -83,11 +83,11 @@ namespace App.Attributes
                 if (methodsList.ContainsKey(target_item))
                 {
                     var cands = methodsList[target_item];
-                    cands.Sort((a, b) => a.GetPosition().CompareTo(b.GetPosition()));
+                    cands.Sort((a, b) => a.GetOrder().CompareTo(b.GetOrder()));
 
                     foreach (var ai in cands)
                     {
-                        if (target_item == AttributeTargets.Class && ai.GetTarget() != code)
+                        if (target_item == AttributeTargets.Class && ai.GetTypeName() != code)
                         {
                             continue;
                         }
@@ -120,7 +120,7 @@ namespace App.Attributes
         {
             this.currentItem = node;
             var expr = this.CreateAttribute(ai, node.Entity, null);
-            if (expr?.GetLines()?.Length > 0)
+            if (expr?.GetCode()?.Length > 0)
             {
                 exprs.Add(expr);
             }
@@ -128,15 +128,15 @@ namespace App.Attributes
 
         protected override string RenderAttribute(AttributeEntry ai, EntityDeclaration an, string targetName, string pos)
         {
-            string attrTypeName = ai.GetFullTypeName() ?? ai.GetTypeName();
+            string attrTypeName = ai.GetAlias() ?? ai.GetName();
             string name = this.currentItem.GetName(this.GetEmitter(), false);
 
-            if (pos.Length > 0 && ai.GetMultiParameterTemplate() != null)
+            if (pos.Length > 0 && ai.GetArgumentsFormat() != null)
             {
-                return string.Format(ai.GetMultiParameterTemplate(), attrTypeName, name, Metadata.AttributeKeys.TargetTypeKey(), targetName, pos);
+                return string.Format(ai.GetArgumentsFormat(), attrTypeName, name, Metadata.AttributeKeys.TargetArgument(), targetName, pos);
             }
 
-            return string.Format(ai.GetTemplate(), attrTypeName, name, Metadata.AttributeKeys.TargetTypeKey(), targetName);
+            return string.Format(ai.GetFormat(), attrTypeName, name, Metadata.AttributeKeys.TargetArgument(), targetName);
         }
 
         protected virtual void CollectBaseFieldAttributes(TypeDefinition typeDf, TypeConfigItem node,
@@ -150,7 +150,7 @@ namespace App.Attributes
                 {
                     if (AttributeHelper.IsFieldAttribute(attribute.AttributeType, this.GetEmitter()))
                     {
-                        AttributeEntry ai = AttributeHelper.GetAttributeInfo(attribute, this.GetEmitter(), this.GetTranslator(), AttributeTargets.Field, name);
+                        AttributeEntry ai = AttributeHelper.CreateEntry(attribute, this.GetEmitter(), this.GetTranslator(), AttributeTargets.Field, name);
                         if (definition.FullName == typeDf.FullName || ai.GetVisibility() == Visibility.Global)
                         {
                             attrList.Add(ai);

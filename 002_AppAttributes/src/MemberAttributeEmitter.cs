@@ -6,7 +6,6 @@ using Mono.Cecil;
 using ICSharpCode.NRefactory.CSharp;
 using ICSharpCode.NRefactory.Semantics;
 using ICSharpCode.NRefactory.TypeSystem;
-using ICSharpCode.NRefactory.TypeSystem.Resolver;
 
 namespace App.Attributes {
     internal class MemberAttributeEmitter : AttributeTranslator {
@@ -62,7 +61,7 @@ namespace App.Attributes {
             : base(constructorBlock, translator) {
         }
 
-        public override IEnumerable<string> BuildAttributeLines() {
+        public override IEnumerable<string> Generate() {
             Dictionary<string, List<MethodDeclaration>> methods = base.GetConstructorBlock().StaticBlock ? base.GetConstructorBlock().TypeInfo.StaticMethods : base.GetConstructorBlock().TypeInfo.InstanceMethods;
             List<string> list = new List<string> { };
             ((EmitterContext)this).GetEmitter().GetTypeDefinition();
@@ -138,6 +137,7 @@ namespace App.Attributes {
 
                     if (p != null && p.CanSet) {
                         this.SetIsSetter(true);
+                        attrs.Clear();
 
                         if (p.Setter.Attributes.Count > 0) {
                             foreach (IAttribute attribute in p.Setter.Attributes) {
@@ -247,14 +247,14 @@ namespace App.Attributes {
                 }
             }
 
-            string name = entry.GetCustomName() ?? entry.GetName();
-            string target = this.GetIsProperty() ? Metadata.AttributeKeys.GetPropertyTarget() : Metadata.AttributeKeys.GetMethodTarget();
+            string name = entry.GetAlias() ?? entry.GetName();
+            string target = this.GetIsProperty() ? Metadata.AttributeKeys.PropertyArgument() : Metadata.AttributeKeys.GetMethodTarget();
 
-            if (namedArguments.Length > 0 && entry.GetTemplateWithNamedArguments() != null) {
-                return string.Format(entry.GetTemplateWithNamedArguments(), name, key, Metadata.AttributeKeys.GetScope(), positionalArguments, namedArguments, target);
+            if (namedArguments.Length > 0 && entry.GetArgumentsFormat() != null) {
+                return string.Format(entry.GetArgumentsFormat(), name, key, Metadata.AttributeKeys.TargetArgument(), positionalArguments, namedArguments, target);
             }
             else {
-                return string.Format(entry.GetTemplate(), name, key, Metadata.AttributeKeys.GetScope(), positionalArguments, target);
+                return string.Format(entry.GetFormat(), name, key, Metadata.AttributeKeys.TargetArgument(), positionalArguments, target);
             }
         }
 
@@ -272,7 +272,7 @@ namespace App.Attributes {
                     isSetter = this.GetIsSetter();
                 }
                 AttributeItem attribute = this.CreateAttribute(item, property, isSetter);
-                if (attribute != null && attribute.GetText()?.Length > 0) {
+                if (attribute != null && attribute.GetCode()?.Length > 0) {
                     attrItems.Add(attribute);
                 }
             }
@@ -295,7 +295,7 @@ namespace App.Attributes {
                                     isSetter = this.GetIsSetter();
                                 }
                                 AttributeItem attribute = this.CreateAttribute(item, property, isSetter);
-                                if (attribute != null && attribute.GetText()?.Length > 0) {
+                                if (attribute != null && attribute.GetCode()?.Length > 0) {
                                     attrItems.Add(attribute);
                                 }
                             }
@@ -312,7 +312,7 @@ namespace App.Attributes {
                                     isSetter = this.GetIsSetter();
                                 }
                                 AttributeItem attribute = this.CreateAttribute(item, property, isSetter);
-                                if (attribute != null && attribute.GetText()?.Length > 0) {
+                                if (attribute != null && attribute.GetCode()?.Length > 0) {
                                     attrItems.Add(attribute);
                                 }
                             }

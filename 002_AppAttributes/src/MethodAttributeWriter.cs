@@ -72,7 +72,7 @@ namespace App.Attributes
                                 {
                                     IParameter parameter = parameters[i];
 
-                                    var ai = AttributeHelper.GetAttributeInfo(attribute, this.GetEmitter(), this.GetTranslator(), AttributeTargets.Parameter, name);
+                                    var ai = AttributeHelper.CreateEntry(attribute, this.GetEmitter(), this.GetTranslator(), AttributeTargets.Parameter, name);
                                     ai.GetExtra()[Metadata.AttributeKeys.PositionKey()] = i.ToString();
                                     ai.GetExtra()[Metadata.AttributeKeys.ArgumentNameKey()] = parameter.Name;
                                     ai.GetExtra()[Metadata.AttributeKeys.FieldTypeKey()] = BridgeTypes.ToJsName(methodDeclaration.Parameters.ElementAt(i).Type, this.GetEmitter());
@@ -95,7 +95,7 @@ namespace App.Attributes
                             {
                                 if (AttributeHelper.IsParameterAttribute(attribute.AttributeType))
                                 {
-                                    var ai = AttributeHelper.GetAttributeInfo(attribute, this.GetEmitter(), this.GetTranslator(), AttributeTargets.Parameter, name);
+                                    var ai = AttributeHelper.CreateEntry(attribute, this.GetEmitter(), this.GetTranslator(), AttributeTargets.Parameter, name);
                                     ai.GetExtra()[Metadata.AttributeKeys.PositionKey()] = j.ToString();
                                     ai.GetExtra()[Metadata.AttributeKeys.ArgumentNameKey()] = p.Name;
                                     ai.GetExtra()[Metadata.AttributeKeys.FieldTypeKey()] = BridgeTypes.ToJsName(methodDeclaration.Parameters.ElementAt(j).Type, this.GetEmitter());
@@ -145,7 +145,7 @@ namespace App.Attributes
                             {
                                 if (AttributeHelper.IsParameterAttributeReference(attribute.AttributeType, this.GetEmitter()))
                                 {
-                                    var ai = AttributeHelper.GetAttributeInfo(attribute, this.GetEmitter(), this.GetTranslator(),
+                                    var ai = AttributeHelper.CreateEntry(attribute, this.GetEmitter(), this.GetTranslator(),
                                         AttributeTargets.Parameter, Metadata.AttributeKeys.ValueKey());
                                     ai.GetExtra()[Metadata.AttributeKeys.PositionKey()] = Metadata.AttributeKeys.GetterPosition();
                                     ai.GetExtra()[Metadata.AttributeKeys.ArgumentNameKey()] = Metadata.AttributeKeys.ValueKey();
@@ -190,9 +190,9 @@ namespace App.Attributes
                                     {
                                         if (AttributeHelper.IsParameterAttribute(attribute.AttributeType))
                                         {
-                                            var aiSetter = indexerName.Item1 != null ? AttributeHelper.GetAttributeInfo(attribute, this.GetEmitter(), this.GetTranslator(),
+                                            var aiSetter = indexerName.Item1 != null ? AttributeHelper.CreateEntry(attribute, this.GetEmitter(), this.GetTranslator(),
                                                 AttributeTargets.Parameter, indexerName.Item1) : null;
-                                            var aiGetter = indexerName.Item2 != null ? AttributeHelper.GetAttributeInfo(attribute, this.GetEmitter(), this.GetTranslator(),
+                                            var aiGetter = indexerName.Item2 != null ? AttributeHelper.CreateEntry(attribute, this.GetEmitter(), this.GetTranslator(),
                                                 AttributeTargets.Parameter, indexerName.Item2) : null;
 
                                             if (aiSetter != null)
@@ -262,14 +262,14 @@ namespace App.Attributes
             var position = ai.GetExtra()[Metadata.AttributeKeys.PositionKey()];
             var fieldTypeJsName = ai.GetExtra()[Metadata.AttributeKeys.FieldTypeKey()];
 
-            string attrTypeName = ai.GetFullTypeName() ?? ai.GetTypeName();
+            string attrTypeName = ai.GetAlias() ?? ai.GetName();
 
-            if (pos.Length > 0 && ai.GetMultiParameterTemplate() != null)
+            if (pos.Length > 0 && ai.GetArgumentsFormat() != null)
             {
-                return string.Format(ai.GetMultiParameterTemplate(), attrTypeName, name, Metadata.AttributeKeys.TargetTypeKey(), targetName, pos, arg, position, fieldTypeJsName);
+                return string.Format(ai.GetArgumentsFormat(), attrTypeName, name, Metadata.AttributeKeys.TargetArgument(), targetName, pos, arg, position, fieldTypeJsName);
             }
 
-            return string.Format(ai.GetTemplate(), attrTypeName, name, Metadata.AttributeKeys.TargetTypeKey(), targetName, arg, position, fieldTypeJsName);
+            return string.Format(ai.GetFormat(), attrTypeName, name, Metadata.AttributeKeys.TargetArgument(), targetName, arg, position, fieldTypeJsName);
         }
 
         protected virtual void AddAttributes(List<string> target,
@@ -277,12 +277,12 @@ namespace App.Attributes
         {
             var exprs = new List<AttributeItem>();
 
-            attrList.Sort((a, b) => a.GetPosition().CompareTo(b.GetPosition()));
+            attrList.Sort((a, b) => a.GetOrder().CompareTo(b.GetOrder()));
 
             foreach (var ai in attrList)
             {
                 AttributeItem expr = this.CreateAttribute(ai, node, null);
-                if (expr?.GetLines()?.Length > 0)
+                if (expr?.GetCode()?.Length > 0)
                 {
                     exprs.Add(expr);
                 }
@@ -316,7 +316,7 @@ namespace App.Attributes
                 {
                     if (AttributeHelper.IsParameterAttribute(attribute.AttributeType))
                     {
-                        var ai = AttributeHelper.GetAttributeInfo(attribute, this.GetEmitter(), this.GetTranslator(), AttributeTargets.Parameter, p.Name);
+                        var ai = AttributeHelper.CreateEntry(attribute, this.GetEmitter(), this.GetTranslator(), AttributeTargets.Parameter, p.Name);
                         ai.GetExtra()[Metadata.AttributeKeys.PositionKey()] = i.ToString();
                         ai.GetExtra()[Metadata.AttributeKeys.ArgumentNameKey()] = p.Name;
                         ai.GetExtra()[Metadata.AttributeKeys.FieldTypeKey()] = BridgeTypes.ToJsName(p.Type, this.GetEmitter(), false, false, false, false, true, false, true);
@@ -363,7 +363,7 @@ namespace App.Attributes
                 {
                     if (AttributeHelper.IsParameterAttributeReference(attribute.AttributeType, this.GetEmitter()))
                     {
-                        var ai = AttributeHelper.GetAttributeInfo(attribute, this.GetEmitter(), this.GetTranslator(),
+                        var ai = AttributeHelper.CreateEntry(attribute, this.GetEmitter(), this.GetTranslator(),
                             AttributeTargets.Parameter, Metadata.AttributeKeys.ValueKey());
                         ai.GetExtra()[Metadata.AttributeKeys.PositionKey()] = Metadata.AttributeKeys.GetterPosition();
                         ai.GetExtra()[Metadata.AttributeKeys.ArgumentNameKey()] = Metadata.AttributeKeys.ValueKey();
