@@ -242,7 +242,7 @@ namespace App.Attributes {
                 key = this.GetConstructorBlock() ? null : ((EmitterContext)this).GetEmitter().GetEntityName(declaration);
 
                 if (this.GetConstructorBlock()) {
-                    var method = (MethodDeclaration)declaration;
+                    var method = declaration;
                     key = OverloadsCollection.Create(((EmitterContext)this).GetEmitter(), method).GetOverloadName(false, null, false, false, false);
                 }
             }

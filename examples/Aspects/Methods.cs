@@ -1,4 +1,4 @@
-// Method aspects on methods (one overloaded), on property accessors and on an operator.
+// Method aspects on methods (one overloaded), on property accessors and on overloaded operators.
 using Aspects;
 
 namespace App
@@ -31,5 +31,8 @@ namespace App
 
         [Log]
         public static Money operator +(Money left, Money right) { return left; }
+
+        [Log]
+        public static Money operator +(Money left, int right) { return left; }
     }
 }

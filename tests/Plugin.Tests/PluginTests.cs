@@ -41,7 +41,8 @@ namespace Plugin.Tests
                     [Log(""info"", Category = ""money"")] public void Add(int amount) { }
                     [Log] public void Add(Money other) { }
                     public int Amount { [Log(""debug"")] get { return 0; } [Log] set { } }
-                    [Log] public static Money operator +(Money a, Money b) { return a; } }");
+                    [Log] public static Money operator +(Money a, Money b) { return a; }
+                    [Log] public static Money operator +(Money a, int b) { return a; } }");
 
             Assert.Equal(new[]
             {
@@ -51,7 +52,8 @@ namespace Plugin.Tests
                 "new App.Log(\"debug\").init(this, \"getAmount\", \"property\");",
                 "new App.Log().init(this, \"setAmount\", \"property\");",
                 "// App.Money: static block",
-                "new App.Log().init(this, \"op_Addition\", \"method\");"
+                "new App.Log().init(this, \"op_Addition\", \"method\");",
+                "new App.Log().init(this, \"op_Addition$1\", \"method\");"
             }, lines);
         }
 
