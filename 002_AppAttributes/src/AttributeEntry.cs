@@ -73,7 +73,7 @@ namespace App.Attributes
 
         public List<object> GetParameters()
         {
-            return this.constructorArguments.Concat(this.namedArguments.Values).ToList();
+            return this.constructorArguments.Concat(this.extra.Values).ToList();
         }
 
         public Dictionary<string, string> GetExtra()

@@ -94,6 +94,7 @@ namespace Plugin.Tests
                 public class Range : ParameterAspect { public Range(int min, int max) { } }
                 public class Inventory {
                     public void Put([NotNull] string name, [Range(1, 99)] int count) { }
+                    [NotNull] public void Ship(string street, string city) { }
                     [NotNull] public string Owner { get; set; }
                     public int this[[NotNull] string key] { get { return 0; } set { } } }");
 
@@ -102,7 +103,10 @@ namespace Plugin.Tests
                 "// App.Inventory: instance block",
                 "new App.NotNull().init(this, \"Put\", \"name\", 0, System.String);",
                 "new App.Range(1, 99).init(this, \"Put\", \"count\", 1, System.Int32);",
+                "new App.NotNull().init(this, \"Ship\", \"street\", 0, System.String);",
+                "new App.NotNull().init(this, \"Ship\", \"city\", 1, System.String);",
                 "new App.NotNull().init(this, \"setOwner\", \"value\", 0, System.String);",
+                "new App.NotNull().init(this, \"getItem\", \"key\", 0, System.String);",
                 "new App.NotNull().init(this, \"setItem\", \"key\", 0, System.String);"
             }, lines);
         }
@@ -189,7 +193,7 @@ namespace Plugin.Tests
             var lines = Lines(@"[AttributeUsage(AttributeTargets.All, AllowMultiple = true)] public class Trace : MethodAspect { public Trace(string name) { } }
                 public class Log : MethodAspect { }
                 public class Worker { [Trace(""a"")] [Log] public void Keep() { } [Trace(""b"", Replace = true)] public void Swap() { } [Trace(""b"", Remove = true)] public void Drop() { } }",
-                @"[assembly: App.Trace(""a"")] [assembly: App.Trace(""b"", Replace = true)] [assembly: App.Log]");
+                @"[assembly: App.Trace(""a"")] [assembly: App.Trace(""b"")] [assembly: App.Log]");
 
             Func<string, string, int> count = (method, text) => lines.Count(line => line.Contains("\"" + method + "\"") && line.Contains(text));
             Assert.Equal(new[] { 2, 1, 1 }, new[] { count("Keep", "(\"a\")"), count("Keep", "(\"b\")"), count("Keep", "App.Log") });
