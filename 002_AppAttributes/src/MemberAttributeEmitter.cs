@@ -364,7 +364,7 @@ namespace App.Attributes {
         }
 
         protected virtual void CollectInheritedMethodAttributes(IType type, IMethod member, List<AttributeEntry> attrInfos) {
-            var methods = type.GetMethods(null, GetMemberOptions.IgnoreInheritedMembers);
+            var methods = type.GetMethods(m => m.Name == member.Name, GetMemberOptions.IgnoreInheritedMembers);
             IMethod overridenMethod = null;
             if (methods != null) {
                 foreach (IMethod m in methods) {

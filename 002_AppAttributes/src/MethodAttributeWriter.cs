@@ -47,6 +47,7 @@ namespace App.Attributes
                 {
                     var attrList = new List<AttributeEntry>();
                     var overloads = OverloadsCollection.Create(this.GetEmitter(), methodDeclaration);
+                    this.SetOverloaded(overloads.HasOverloads);
 
                     var methodDefinition = overloads.OriginalMember ?? overloads.Member;
 
@@ -82,8 +83,6 @@ namespace App.Attributes
                             }
                         }
                     }
-
-                    this.SetOverloaded(overloads.HasOverloads);
 
                     for (int j = 0; j < parameters.Count; j++)
                     {

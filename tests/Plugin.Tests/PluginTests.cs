@@ -42,7 +42,9 @@ namespace Plugin.Tests
                     [Log] public void Add(Money other) { }
                     public int Amount { [Log(""debug"")] get { return 0; } [Log] set { } }
                     [Log] public static Money operator +(Money a, Money b) { return a; }
-                    [Log] public static Money operator +(Money a, int b) { return a; } }");
+                    [Log] public static Money operator +(Money a, int b) { return a; } }
+                public class Shape { [Log(""side"", Visibility = Visibility.Global)] public virtual void Side(int unit) { } [Log(""area"", Visibility = Visibility.Global)] public virtual void Area(int unit) { } }
+                public class Square : Shape { public override void Area(int unit) { } }");
 
             Assert.Equal(new[]
             {
@@ -53,7 +55,12 @@ namespace Plugin.Tests
                 "new App.Log().init(this, \"setAmount\", \"property\");",
                 "// App.Money: static block",
                 "new App.Log().init(this, \"op_Addition\", \"method\");",
-                "new App.Log().init(this, \"op_Addition$1\", \"method\");"
+                "new App.Log().init(this, \"op_Addition$1\", \"method\");",
+                "// App.Shape: instance block",
+                "new App.Log(\"side\").init(this, \"Side\", \"method\", { Visibility: 2 });",
+                "new App.Log(\"area\").init(this, \"Area\", \"method\", { Visibility: 2 });",
+                "// App.Square: instance block",
+                "new App.Log(\"area\").init(this, \"Area\", \"method\", { Visibility: 2 });"
             }, lines);
         }
 
@@ -96,7 +103,8 @@ namespace Plugin.Tests
                     public void Put([NotNull] string name, [Range(1, 99)] int count) { }
                     [NotNull] public void Ship(string street, string city) { }
                     [NotNull] public string Owner { get; set; }
-                    public int this[[NotNull] string key] { get { return 0; } set { } } }");
+                    public int this[[NotNull] string key] { get { return 0; } set { } }
+                    public static void Find(int id) { } public void Find([NotNull] string name) { } }");
 
             Assert.Equal(new[]
             {
@@ -105,6 +113,7 @@ namespace Plugin.Tests
                 "new App.Range(1, 99).init(this, \"Put\", \"count\", 1, System.Int32);",
                 "new App.NotNull().init(this, \"Ship\", \"street\", 0, System.String);",
                 "new App.NotNull().init(this, \"Ship\", \"city\", 1, System.String);",
+                "new App.NotNull().init(this, \"Find$1\", \"name\", 0, System.String);",
                 "new App.NotNull().init(this, \"setOwner\", \"value\", 0, System.String);",
                 "new App.NotNull().init(this, \"getItem\", \"key\", 0, System.String);",
                 "new App.NotNull().init(this, \"setItem\", \"key\", 0, System.String);"
