@@ -11,48 +11,40 @@ namespace App.Attributes {
     internal class MemberAttributeEmitter : AttributeTranslator {
         private bool overloadedGroup;
 
-        [System.Runtime.CompilerServices.SpecialName]
-        protected new bool GetConstructorBlock() {
+        protected bool IsOverloadedGroup() {
             return this.overloadedGroup;
         }
 
-        [System.Runtime.CompilerServices.SpecialName]
         protected void SetOverloadedGroup(bool value) {
             this.overloadedGroup = value;
         }
 
         private bool isSetter;
 
-        [System.Runtime.CompilerServices.SpecialName]
         private bool GetIsSetter() {
             return this.isSetter;
         }
 
-        [System.Runtime.CompilerServices.SpecialName]
         private void SetIsSetter(bool value) {
             this.isSetter = value;
         }
 
         private bool isProperty;
 
-        [System.Runtime.CompilerServices.SpecialName]
         private bool GetIsProperty() {
             return this.isProperty;
         }
 
-        [System.Runtime.CompilerServices.SpecialName]
         private void SetIsProperty(bool value) {
             this.isProperty = value;
         }
 
         private IProperty currentProperty;
 
-        [System.Runtime.CompilerServices.SpecialName]
         public IProperty GetCurrentProperty() {
             return this.currentProperty;
         }
 
-        [System.Runtime.CompilerServices.SpecialName]
         public void SetCurrentProperty(IProperty value) {
             this.currentProperty = value;
         }
@@ -64,20 +56,19 @@ namespace App.Attributes {
         public override IEnumerable<string> Generate() {
             Dictionary<string, List<MethodDeclaration>> methods = base.GetConstructorBlock().StaticBlock ? base.GetConstructorBlock().TypeInfo.StaticMethods : base.GetConstructorBlock().TypeInfo.InstanceMethods;
             List<string> list = new List<string> { };
-            ((EmitterContext)this).GetEmitter().GetTypeDefinition();
-            foreach (KeyValuePair<string, List<MethodDeclaration>> className in methods) {
-                this.SetOverloadedGroup((className.Value.Count > 1));
-                foreach (MethodDeclaration method in className.Value) {
+            foreach (KeyValuePair<string, List<MethodDeclaration>> methodsByName in methods) {
+                this.SetOverloadedGroup(methodsByName.Value.Count > 1);
+                foreach (MethodDeclaration method in methodsByName.Value) {
                     List<AttributeEntry> attrs = new List<AttributeEntry> { };
-                    OverloadsCollection overloads = OverloadsCollection.Create(((EmitterContext)this).GetEmitter(), method);
+                    OverloadsCollection overloads = OverloadsCollection.Create(this.GetEmitter(), method);
                     this.SetOverloadedGroup(overloads.HasOverloads);
                     IMember member = overloads.OriginalMember ?? overloads.Member;
                     if (member != null) {
                         if (member.Attributes.Count > 0) {
                             foreach (IAttribute attribute in member.Attributes) {
                                 if (AttributeHelper.IsAspectAttribute(attribute.AttributeType)) {
-                                    string key = this.GetConstructorBlock() ? overloads.GetOverloadName(false, null, false, false, false) : ((EmitterContext)this).GetEmitter().GetEntityName(method);
-                                    AttributeEntry attrInfo = AttributeHelper.CreateEntry(attribute, ((EmitterContext)this).GetEmitter(), base.GetTranslator(), AttributeTargets.Method, key);
+                                    string key = this.IsOverloadedGroup() ? overloads.GetOverloadName(false, null, false, false, false) : this.GetEmitter().GetEntityName(method);
+                                    AttributeEntry attrInfo = AttributeHelper.CreateEntry(attribute, this.GetEmitter(), base.GetTranslator(), AttributeTargets.Method, key);
                                     attrs.Add(attrInfo);
                                 }
                             }
@@ -86,17 +77,17 @@ namespace App.Attributes {
                     else {
                         foreach (var attributeSection in method.Attributes) {
                             foreach (var attr in attributeSection.Attributes) {
-                                ResolveResult usr = ((EmitterContext)this).GetEmitter().Resolver.ResolveNode(attr, ((EmitterContext)this).GetEmitter());
+                                ResolveResult usr = this.GetEmitter().Resolver.ResolveNode(attr, this.GetEmitter());
 
                                 if (usr != null && AttributeHelper.IsAspectAttribute(usr.Type)) {
-                                    attrs.Add(AttributeHelper.CreateEntry(base.GetTranslator(), attr, usr.Type, AttributeTargets.Method, ((EmitterContext)this).GetEmitter().GetEntityName(method)));
+                                    attrs.Add(AttributeHelper.CreateEntry(base.GetTranslator(), attr, usr.Type, AttributeTargets.Method, this.GetEmitter().GetEntityName(method)));
                                 }
                             }
                         }
                     }
 
                     if (method.HasModifier(Modifiers.Override)) {
-                        MemberResolveResult brr = (((EmitterContext)this).GetEmitter().Resolver.ResolveNode(method, ((EmitterContext)this).GetEmitter()) as MemberResolveResult);
+                        MemberResolveResult brr = (this.GetEmitter().Resolver.ResolveNode(method, this.GetEmitter()) as MemberResolveResult);
 
                         IType type = (brr.Member as IMethod).DeclaringType.DirectBaseTypes.FirstOrDefault();
                         this.CollectInheritedMethodAttributes(type, brr.Member as IMethod, attrs);
@@ -109,10 +100,10 @@ namespace App.Attributes {
 
             Dictionary<string, List<EntityDeclaration>> properties = base.GetConstructorBlock().StaticBlock ? base.GetConstructorBlock().TypeInfo.StaticProperties : base.GetConstructorBlock().TypeInfo.InstanceProperties;
             this.SetIsProperty(true);
-            foreach (KeyValuePair<string, List<EntityDeclaration>> className in properties) {
-                foreach (EntityDeclaration property in className.Value) {
+            foreach (KeyValuePair<string, List<EntityDeclaration>> propertiesByName in properties) {
+                foreach (EntityDeclaration property in propertiesByName.Value) {
                     List<AttributeEntry> attrs = new List<AttributeEntry> { };
-                    MemberResolveResult rr = (((EmitterContext)this).GetEmitter().Resolver.ResolveNode(property, ((EmitterContext)this).GetEmitter()) as MemberResolveResult);
+                    MemberResolveResult rr = (this.GetEmitter().Resolver.ResolveNode(property, this.GetEmitter()) as MemberResolveResult);
                     IProperty p = rr.Member as IProperty;
                     this.SetCurrentProperty(p);
                     if (p != null && p.CanGet) {
@@ -122,14 +113,14 @@ namespace App.Attributes {
                             foreach (IAttribute attribute in p.Getter.Attributes) {
                                 if (AttributeHelper.IsAspectAttribute(attribute.AttributeType)) {
                                     string key = property.Name;
-                                    AttributeEntry attrInfo = AttributeHelper.CreateEntry(attribute, ((EmitterContext)this).GetEmitter(), base.GetTranslator(), AttributeTargets.Method, key);
+                                    AttributeEntry attrInfo = AttributeHelper.CreateEntry(attribute, this.GetEmitter(), base.GetTranslator(), AttributeTargets.Method, key);
                                     attrs.Add(attrInfo);
                                 }
                             }
                         }
 
                         if (property.HasModifier(Modifiers.Override)) {
-                            this.CollectPropertyAttributes(((EmitterContext)this).GetEmitter().GetBaseTypeDefinition(), property, attrs, false);
+                            this.CollectPropertyAttributes(this.GetEmitter().GetBaseTypeDefinition(), property, attrs, false);
                         }
 
                         this.AddAttributes(list, attrs, property);
@@ -143,14 +134,14 @@ namespace App.Attributes {
                             foreach (IAttribute attribute in p.Setter.Attributes) {
                                 if (AttributeHelper.IsAspectAttribute(attribute.AttributeType)) {
                                     string key = property.Name;
-                                    AttributeEntry attrInfo = AttributeHelper.CreateEntry(attribute, ((EmitterContext)this).GetEmitter(), base.GetTranslator(), AttributeTargets.Method, key);
+                                    AttributeEntry attrInfo = AttributeHelper.CreateEntry(attribute, this.GetEmitter(), base.GetTranslator(), AttributeTargets.Method, key);
                                     attrs.Add(attrInfo);
                                 }
                             }
                         }
 
                         if (property.HasModifier(Modifiers.Override)) {
-                            this.CollectPropertyAttributes(((EmitterContext)this).GetEmitter().GetBaseTypeDefinition(), property, attrs, true);
+                            this.CollectPropertyAttributes(this.GetEmitter().GetBaseTypeDefinition(), property, attrs, true);
                         }
 
                         this.AddAttributes(list, attrs, property);
@@ -160,19 +151,19 @@ namespace App.Attributes {
             this.SetIsProperty(false);
 
             if (base.GetConstructorBlock().StaticBlock && base.GetConstructorBlock().TypeInfo.Operators.Count > 0) {
-                foreach (KeyValuePair<OperatorType, List<OperatorDeclaration>> className in base.GetConstructorBlock().TypeInfo.Operators) {
-                    this.SetOverloadedGroup((className.Value.Count > 1));
-                    foreach (OperatorDeclaration operatorDecl in className.Value) {
+                foreach (KeyValuePair<OperatorType, List<OperatorDeclaration>> operatorsByType in base.GetConstructorBlock().TypeInfo.Operators) {
+                    this.SetOverloadedGroup(operatorsByType.Value.Count > 1);
+                    foreach (OperatorDeclaration operatorDecl in operatorsByType.Value) {
                         List<AttributeEntry> attrs = new List<AttributeEntry> { };
-                        OverloadsCollection overloads = OverloadsCollection.Create(((EmitterContext)this).GetEmitter(), operatorDecl);
+                        OverloadsCollection overloads = OverloadsCollection.Create(this.GetEmitter(), operatorDecl);
                         IMember member = overloads.OriginalMember ?? overloads.Member;
                         this.SetOverloadedGroup(overloads.HasOverloads);
                         if (member != null) {
                             if (member.Attributes.Count > 0) {
                                 foreach (IAttribute attribute in member.Attributes) {
                                     if (AttributeHelper.IsAspectAttribute(attribute.AttributeType)) {
-                                        string key = this.GetConstructorBlock() ? overloads.GetOverloadName(false, null, false, false, false) : ((EmitterContext)this).GetEmitter().GetEntityName(operatorDecl);
-                                        AttributeEntry attrInfo = AttributeHelper.CreateEntry(attribute, ((EmitterContext)this).GetEmitter(), base.GetTranslator(), AttributeTargets.Method, key);
+                                        string key = this.IsOverloadedGroup() ? overloads.GetOverloadName(false, null, false, false, false) : this.GetEmitter().GetEntityName(operatorDecl);
+                                        AttributeEntry attrInfo = AttributeHelper.CreateEntry(attribute, this.GetEmitter(), base.GetTranslator(), AttributeTargets.Method, key);
                                         attrs.Add(attrInfo);
                                     }
                                 }
@@ -181,17 +172,17 @@ namespace App.Attributes {
                         else {
                             foreach (var attributeSection in operatorDecl.Attributes) {
                                 foreach (var attr in attributeSection.Attributes) {
-                                    ResolveResult usr = ((EmitterContext)this).GetEmitter().Resolver.ResolveNode(attr, ((EmitterContext)this).GetEmitter());
+                                    ResolveResult usr = this.GetEmitter().Resolver.ResolveNode(attr, this.GetEmitter());
 
                                     if (usr != null && AttributeHelper.IsAspectAttribute(usr.Type)) {
-                                        attrs.Add(AttributeHelper.CreateEntry(base.GetTranslator(), attr, usr.Type, AttributeTargets.Method, ((EmitterContext)this).GetEmitter().GetEntityName(operatorDecl)));
+                                        attrs.Add(AttributeHelper.CreateEntry(base.GetTranslator(), attr, usr.Type, AttributeTargets.Method, this.GetEmitter().GetEntityName(operatorDecl)));
                                     }
                                 }
                             }
                         }
 
                         if (operatorDecl.HasModifier(Modifiers.Override)) {
-                            MemberResolveResult brr = (((EmitterContext)this).GetEmitter().Resolver.ResolveNode(operatorDecl, ((EmitterContext)this).GetEmitter()) as MemberResolveResult);
+                            MemberResolveResult brr = (this.GetEmitter().Resolver.ResolveNode(operatorDecl, this.GetEmitter()) as MemberResolveResult);
 
                             IType type = (brr.Member as IMethod).DeclaringType.DirectBaseTypes.FirstOrDefault();
                             this.CollectInheritedMethodAttributes(type, brr.Member as IMethod, attrs);
@@ -210,10 +201,10 @@ namespace App.Attributes {
             if (p != null && ((isSetter && p.SetMethod != null) || (!isSetter && p.GetMethod != null))) {
                 if ((isSetter ? p.SetMethod : p.GetMethod).CustomAttributes.Count > 0) {
                     foreach (CustomAttribute attr in (isSetter ? p.SetMethod : p.GetMethod).CustomAttributes) {
-                        if (AttributeHelper.IsAspectAttribute(attr.AttributeType, ((EmitterContext)this).GetEmitter())) {
+                        if (AttributeHelper.IsAspectAttribute(attr.AttributeType, this.GetEmitter())) {
                             string key = property.Name;
-                            AttributeEntry attrInfo = AttributeHelper.CreateEntry(attr, ((EmitterContext)this).GetEmitter(), base.GetTranslator(), AttributeTargets.Method, key);
-                            if (attrInfo.GetVisibility() != 0) {
+                            AttributeEntry attrInfo = AttributeHelper.CreateEntry(attr, this.GetEmitter(), base.GetTranslator(), AttributeTargets.Method, key);
+                            if (attrInfo.GetVisibility() != Visibility.None) {
                                 attrInfos.Add(attrInfo);
                             }
                         }
@@ -227,7 +218,7 @@ namespace App.Attributes {
                 return;
             }
 
-            typeDef = ((EmitterContext)this).GetEmitter().GetBaseTypeDefinition(typeDef);
+            typeDef = this.GetEmitter().GetBaseTypeDefinition(typeDef);
             if (typeDef != null) {
                 this.CollectPropertyAttributes(typeDef, property, attrInfos, isSetter);
             }
@@ -236,14 +227,13 @@ namespace App.Attributes {
         protected override string RenderAttribute(AttributeEntry entry, EntityDeclaration declaration, string positionalArguments, string namedArguments) {
             string key = null;
             if (this.GetIsProperty()) {
-                key = Helpers.GetPropertyRef(this.GetCurrentProperty(), ((EmitterContext)this).GetEmitter(), this.GetIsSetter(), false, false, false, true);
+                key = Helpers.GetPropertyRef(this.GetCurrentProperty(), this.GetEmitter(), this.GetIsSetter(), false, false, false, true);
             }
             else {
-                key = this.GetConstructorBlock() ? null : ((EmitterContext)this).GetEmitter().GetEntityName(declaration);
+                key = this.IsOverloadedGroup() ? null : this.GetEmitter().GetEntityName(declaration);
 
-                if (this.GetConstructorBlock()) {
-                    var method = declaration;
-                    key = OverloadsCollection.Create(((EmitterContext)this).GetEmitter(), method).GetOverloadName(false, null, false, false, false);
+                if (this.IsOverloadedGroup()) {
+                    key = OverloadsCollection.Create(this.GetEmitter(), declaration).GetOverloadName(false, null, false, false, false);
                 }
             }
 
@@ -258,11 +248,11 @@ namespace App.Attributes {
             }
         }
 
-        protected virtual void AddAttributes(List<string> lines, List<AttributeEntry> attrs, EntityDeclaration property) {
-            AttributeIndex attrCollection = base.GetTranslator().GetAttributeMap();
+        protected virtual void AddAttributes(List<string> lines, List<AttributeEntry> attrs, EntityDeclaration declaration) {
+            AttributeIndex attributeMap = base.GetTranslator().GetAttributeMap();
             List<AttributeItem> attrItems = new List<AttributeItem> { };
 
-            string baseTypeName = ((EmitterContext)this).GetEmitter().GetTypeDefinition().FullName;
+            string typeName = this.GetEmitter().GetTypeDefinition().FullName;
 
             attrs.Sort((x, y) => x.GetOrder().CompareTo(y.GetOrder()));
 
@@ -271,7 +261,7 @@ namespace App.Attributes {
                 if (this.GetIsProperty()) {
                     isSetter = this.GetIsSetter();
                 }
-                AttributeItem attribute = this.CreateAttribute(item, property, isSetter);
+                AttributeItem attribute = this.CreateAttribute(item, declaration, isSetter);
                 if (attribute != null && attribute.GetCode()?.Length > 0) {
                     attrItems.Add(attribute);
                 }
@@ -279,22 +269,22 @@ namespace App.Attributes {
 
             if (!this.GetIsProperty()) {
                 foreach (AttributeTargets target in new AttributeTargets[] { AttributeTargets.Class, AttributeTargets.Assembly }) {
-                    if (attrCollection.ContainsKey(target)) {
-                        List<AttributeEntry> typeAttrs = attrCollection[target];
+                    if (attributeMap.ContainsKey(target)) {
+                        List<AttributeEntry> typeAttrs = attributeMap[target];
 
-                        typeAttrs.Sort((Comparison<AttributeEntry>)((x, y) => x.GetOrder().CompareTo(y.GetOrder())));
+                        typeAttrs.Sort((x, y) => x.GetOrder().CompareTo(y.GetOrder()));
 
                         foreach (AttributeEntry item in typeAttrs) {
-                            if (target == AttributeTargets.Class && item.GetTypeName() != baseTypeName) {
+                            if (target == AttributeTargets.Class && item.GetTypeName() != typeName) {
                                 continue;
                             }
 
-                            if (item.AppliesTo(((EmitterContext)this).GetEmitter())) {
+                            if (item.AppliesTo(this.GetEmitter())) {
                                 bool? isSetter = null;
                                 if (this.GetIsProperty()) {
                                     isSetter = this.GetIsSetter();
                                 }
-                                AttributeItem attribute = this.CreateAttribute(item, property, isSetter);
+                                AttributeItem attribute = this.CreateAttribute(item, declaration, isSetter);
                                 if (attribute != null && attribute.GetCode()?.Length > 0) {
                                     attrItems.Add(attribute);
                                 }
@@ -304,14 +294,14 @@ namespace App.Attributes {
 
                     if (target == AttributeTargets.Class) {
                         List<AttributeEntry> baseTypeDefinitionAttrInfos = new List<AttributeEntry>();
-                        this.CollectTypeAttributes(((EmitterContext)this).GetEmitter().GetTypeDefinition(), property, baseTypeDefinitionAttrInfos);
+                        this.CollectTypeAttributes(this.GetEmitter().GetTypeDefinition(), declaration, baseTypeDefinitionAttrInfos);
                         foreach (AttributeEntry item in baseTypeDefinitionAttrInfos) {
-                            if (item.AppliesTo(((EmitterContext)this).GetEmitter())) {
+                            if (item.AppliesTo(this.GetEmitter())) {
                                 bool? isSetter = null;
                                 if (this.GetIsProperty()) {
                                     isSetter = this.GetIsSetter();
                                 }
-                                AttributeItem attribute = this.CreateAttribute(item, property, isSetter);
+                                AttributeItem attribute = this.CreateAttribute(item, declaration, isSetter);
                                 if (attribute != null && attribute.GetCode()?.Length > 0) {
                                     attrItems.Add(attribute);
                                 }
@@ -321,45 +311,45 @@ namespace App.Attributes {
                 }
             }
 
-            base.AddAttributes(lines, attrItems, property);
+            base.AddAttributes(lines, attrItems, declaration);
         }
 
 
-        protected virtual void CollectTypeAttributes(TypeDefinition typeDef, EntityDeclaration property, List<AttributeEntry> attrInfos) {
+        protected virtual void CollectTypeAttributes(TypeDefinition typeDef, EntityDeclaration declaration, List<AttributeEntry> attrInfos) {
             if (typeDef.CustomAttributes.Count > 0) {
                 string itemKey;
 
-                TypeDefinition currentTypeDef = ((EmitterContext)this).GetEmitter().GetTypeDefinition();
+                TypeDefinition currentTypeDef = this.GetEmitter().GetTypeDefinition();
                 if (this.GetIsProperty()) {
-                    itemKey = Helpers.GetPropertyRef(this.GetCurrentProperty(), ((EmitterContext)this).GetEmitter(), this.GetIsSetter(), false, false, false, true);
+                    itemKey = Helpers.GetPropertyRef(this.GetCurrentProperty(), this.GetEmitter(), this.GetIsSetter(), false, false, false, true);
                 }
                 else {
-                    var method = property as MethodDeclaration;
-                    var operatorDecl = property as OperatorDeclaration;
+                    var method = declaration as MethodDeclaration;
+                    var operatorDecl = declaration as OperatorDeclaration;
 
-                    OverloadsCollection overloads = method != null ? OverloadsCollection.Create(((EmitterContext)this).GetEmitter(), method) : OverloadsCollection.Create(((EmitterContext)this).GetEmitter(), operatorDecl);
+                    OverloadsCollection overloads = method != null ? OverloadsCollection.Create(this.GetEmitter(), method) : OverloadsCollection.Create(this.GetEmitter(), operatorDecl);
 
                     if (overloads.HasOverloads) {
                         itemKey = overloads.GetOverloadName(false, null, false, false, false);
                     }
                     else {
-                        itemKey = ((EmitterContext)this).GetEmitter().GetEntityName(property);
+                        itemKey = this.GetEmitter().GetEntityName(declaration);
                     }
                 }
 
                 foreach (CustomAttribute attr in typeDef.CustomAttributes) {
-                    if (AttributeHelper.IsAspectAttribute(attr.AttributeType, ((EmitterContext)this).GetEmitter())) {
-                        AttributeEntry attrInfo = AttributeHelper.CreateEntry(attr, ((EmitterContext)this).GetEmitter(), base.GetTranslator(), AttributeTargets.Method, itemKey);
-                        if (currentTypeDef.FullName == typeDef.FullName || attrInfo.GetVisibility() == Visibility.Global || (attrInfo.GetVisibility() == Visibility.Local && property.HasModifier(Modifiers.Override))) {
+                    if (AttributeHelper.IsAspectAttribute(attr.AttributeType, this.GetEmitter())) {
+                        AttributeEntry attrInfo = AttributeHelper.CreateEntry(attr, this.GetEmitter(), base.GetTranslator(), AttributeTargets.Method, itemKey);
+                        if (currentTypeDef.FullName == typeDef.FullName || attrInfo.GetVisibility() == Visibility.Global || (attrInfo.GetVisibility() == Visibility.Local && declaration.HasModifier(Modifiers.Override))) {
                             attrInfos.Add(attrInfo);
                         }
                     }
                 }
             }
 
-            typeDef = ((EmitterContext)this).GetEmitter().GetBaseTypeDefinition(typeDef);
+            typeDef = this.GetEmitter().GetBaseTypeDefinition(typeDef);
             if (typeDef != null) {
-                this.CollectTypeAttributes(typeDef, property, attrInfos);
+                this.CollectTypeAttributes(typeDef, declaration, attrInfos);
             }
         }
 
@@ -378,9 +368,9 @@ namespace App.Attributes {
             if (overridenMethod != null && overridenMethod.Attributes.Count > 0) {
                 foreach (IAttribute attribute in overridenMethod.Attributes) {
                     if (AttributeHelper.IsAspectAttribute(attribute.AttributeType)) {
-                        string key = OverloadsCollection.Create(((EmitterContext)this).GetEmitter(), overridenMethod, false, false).GetOverloadName(false, null, false, false, false);
-                        AttributeEntry attrInfo = AttributeHelper.CreateEntry(attribute, ((EmitterContext)this).GetEmitter(), base.GetTranslator(), AttributeTargets.Method, key);
-                        if (attrInfo.GetVisibility() != 0) {
+                        string key = OverloadsCollection.Create(this.GetEmitter(), overridenMethod, false, false).GetOverloadName(false, null, false, false, false);
+                        AttributeEntry attrInfo = AttributeHelper.CreateEntry(attribute, this.GetEmitter(), base.GetTranslator(), AttributeTargets.Method, key);
+                        if (attrInfo.GetVisibility() != Visibility.None) {
                             attrInfos.Add(attrInfo);
                         }
                     }

@@ -20,7 +20,7 @@ namespace App.Attributes
         {
         }
 
-        protected new bool GetConstructorBlock()
+        protected bool IsOverloaded()
         {
             return this.overloaded;
         }
@@ -37,7 +37,7 @@ namespace App.Attributes
             var properties = constructorBlock.StaticBlock ? constructorBlock.TypeInfo.StaticProperties : constructorBlock.TypeInfo.InstanceProperties;
             var expressions = new List<string>();
 
-            var td = this.GetEmitter().GetTypeDefinition();
+            var typeDefinition = this.GetEmitter().GetTypeDefinition();
 
             foreach (var methodByName in methods)
             {
@@ -49,23 +49,23 @@ namespace App.Attributes
                     var overloads = OverloadsCollection.Create(this.GetEmitter(), methodDeclaration);
                     this.SetOverloaded(overloads.HasOverloads);
 
-                    var methodDefinition = overloads.OriginalMember ?? overloads.Member;
+                    var member = overloads.OriginalMember ?? overloads.Member;
 
-                    if (methodDefinition == null)
+                    if (member == null)
                     {
                         this.AddAttributes(expressions, attrList, methodDeclaration);
                         continue;
                     }
 
-                    var name = this.GetConstructorBlock() ? overloads.GetOverloadName(false) :
+                    var name = this.IsOverloaded() ? overloads.GetOverloadName(false) :
                         this.GetEmitter().GetEntityName(methodDeclaration);
                     var isOverride = methodDeclaration.HasModifier(Modifiers.Override);
 
-                    var parameters = (methodDefinition as IMethod).Parameters;
+                    var parameters = (member as IMethod).Parameters;
 
-                    if (methodDefinition.Attributes.Count > 0 && parameters.Count > 0)
+                    if (member.Attributes.Count > 0 && parameters.Count > 0)
                     {
-                        foreach (var attribute in methodDefinition.Attributes)
+                        foreach (var attribute in member.Attributes)
                         {
                             if (AttributeHelper.IsParameterAttribute(attribute.AttributeType))
                             {
@@ -106,8 +106,8 @@ namespace App.Attributes
 
                         if (isOverride)
                         {
-                            var baseType = methodDefinition.DeclaringType.DirectBaseTypes.FirstOrDefault();
-                            this.CollectParameterAttributes(baseType, methodDefinition as IMethod, attrList, j);
+                            var baseType = member.DeclaringType.DirectBaseTypes.FirstOrDefault();
+                            this.CollectParameterAttributes(baseType, member as IMethod, attrList, j);
                         }
                     }
 
@@ -134,7 +134,7 @@ namespace App.Attributes
                     var attrList = new List<AttributeEntry>();
 
                     var accessor = isIndexer ? indexDeclaration.Setter : propDeclaration.Setter;
-                    var pd = td.Properties.FirstOrDefault(p => p.Name == property.Name);
+                    var pd = typeDefinition.Properties.FirstOrDefault(p => p.Name == property.Name);
 
                     if (pd != null)
                     {
@@ -151,23 +151,23 @@ namespace App.Attributes
                                     ai.GetExtra()[Metadata.AttributeKeys.FieldTypeKey()] = isIndexer ?
                                         BridgeTypes.ToJsName(indexDeclaration.ReturnType, this.GetEmitter()) :
                                         BridgeTypes.ToJsName(propDeclaration.ReturnType, this.GetEmitter());
-                                    string tName = null;
+                                    string targetName = null;
 
                                     if (isIndexer)
                                     {
                                         var rr = this.GetEmitter().Resolver.ResolveNode(indexDeclaration, this.GetEmitter()) as MemberResolveResult;
                                         var parameters = (rr.Member as IProperty).Setter.Parameters;
-                                        var lastIndexTyped = parameters.First(p => p.Name == Metadata.AttributeKeys.ValueKey());
-                                        ai.GetExtra()[Metadata.AttributeKeys.PositionKey()] = parameters.IndexOf(lastIndexTyped).ToString();
+                                        var valueParameter = parameters.First(p => p.Name == Metadata.AttributeKeys.ValueKey());
+                                        ai.GetExtra()[Metadata.AttributeKeys.PositionKey()] = parameters.IndexOf(valueParameter).ToString();
 
-                                        tName = this.GetIndexerName(indexDeclaration, rr).Item2;
+                                        targetName = this.GetIndexerName(indexDeclaration, rr).Item2;
                                     }
                                     else
                                     {
-                                        tName = OverloadsCollection.Create(this.GetEmitter(), propDeclaration, true).GetOverloadName(false);
+                                        targetName = OverloadsCollection.Create(this.GetEmitter(), propDeclaration, true).GetOverloadName(false);
                                     }
 
-                                    ai.GetExtra()[Metadata.AttributeKeys.TargetNameKey()] = tName;
+                                    ai.GetExtra()[Metadata.AttributeKeys.TargetNameKey()] = targetName;
                                     attrList.Add(ai);
                                 }
                             }
@@ -254,7 +254,7 @@ namespace App.Attributes
             return new Tuple<string, string>(get, set);
         }
 
-        protected override string RenderAttribute(AttributeEntry ai, EntityDeclaration node, string targetName, string pos)
+        protected override string RenderAttribute(AttributeEntry ai, EntityDeclaration node, string positionalArguments, string namedArguments)
         {
             var name = ai.GetExtra()[Metadata.AttributeKeys.TargetNameKey()];
             var arg = ai.GetExtra()[Metadata.AttributeKeys.ArgumentNameKey()];
@@ -263,12 +263,12 @@ namespace App.Attributes
 
             string attrTypeName = ai.GetAlias() ?? ai.GetName();
 
-            if (pos.Length > 0 && ai.GetArgumentsFormat() != null)
+            if (namedArguments.Length > 0 && ai.GetArgumentsFormat() != null)
             {
-                return string.Format(ai.GetArgumentsFormat(), attrTypeName, name, Metadata.AttributeKeys.TargetArgument(), targetName, pos, arg, position, fieldTypeJsName);
+                return string.Format(ai.GetArgumentsFormat(), attrTypeName, name, Metadata.AttributeKeys.TargetArgument(), positionalArguments, namedArguments, arg, position, fieldTypeJsName);
             }
 
-            return string.Format(ai.GetFormat(), attrTypeName, name, Metadata.AttributeKeys.TargetArgument(), targetName, arg, position, fieldTypeJsName);
+            return string.Format(ai.GetFormat(), attrTypeName, name, Metadata.AttributeKeys.TargetArgument(), positionalArguments, arg, position, fieldTypeJsName);
         }
 
         protected virtual void AddAttributes(List<string> target,
@@ -370,26 +370,26 @@ namespace App.Attributes
                             BridgeTypes.ToJsName(indexDeclaration.ReturnType, this.GetEmitter()) :
                             BridgeTypes.ToJsName(propDeclaration.ReturnType, this.GetEmitter());
 
-                        string tName = null;
+                        string targetName = null;
 
                         if (isIndexer)
                         {
                             var rr = this.GetEmitter().Resolver.ResolveNode(indexDeclaration, this.GetEmitter()) as MemberResolveResult;
                             var parameters = (rr.Member as IProperty).Setter.Parameters;
-                            var lastIndexTyped = parameters.First(p => p.Name == Metadata.AttributeKeys.ValueKey());
-                            ai.GetExtra()[Metadata.AttributeKeys.PositionKey()] = parameters.IndexOf(lastIndexTyped).ToString();
-                            tName = this.GetEmitter().GetEntityNameFromAttr(rr.Member, true);
-                            if (string.IsNullOrEmpty(tName))
+                            var valueParameter = parameters.First(p => p.Name == Metadata.AttributeKeys.ValueKey());
+                            ai.GetExtra()[Metadata.AttributeKeys.PositionKey()] = parameters.IndexOf(valueParameter).ToString();
+                            targetName = this.GetEmitter().GetEntityNameFromAttr(rr.Member, true);
+                            if (string.IsNullOrEmpty(targetName))
                             {
-                                tName = OverloadsCollection.Create(this.GetEmitter(), indexDeclaration, true).GetOverloadName(false, Helpers.GetSetOrGet(true), OverloadsCollection.ExcludeTypeParameterForDefinition(rr));
+                                targetName = OverloadsCollection.Create(this.GetEmitter(), indexDeclaration, true).GetOverloadName(false, Helpers.GetSetOrGet(true), OverloadsCollection.ExcludeTypeParameterForDefinition(rr));
                             }
                         }
                         else
                         {
-                            tName = OverloadsCollection.Create(this.GetEmitter(), propDeclaration, true).GetOverloadName(false);
+                            targetName = OverloadsCollection.Create(this.GetEmitter(), propDeclaration, true).GetOverloadName(false);
                         }
 
-                        ai.GetExtra()[Metadata.AttributeKeys.TargetNameKey()] = tName;
+                        ai.GetExtra()[Metadata.AttributeKeys.TargetNameKey()] = targetName;
 
                         if (ai.GetVisibility() != default(Visibility))
                         {
