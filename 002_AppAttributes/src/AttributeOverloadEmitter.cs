@@ -8,61 +8,61 @@ namespace App.Attributes {
     using Mono.Cecil;
 
     internal class AttributeOverloadEmitter : AttributeTranslator {
-        public AttributeOverloadEmitter(IConstructorBlock cb, AttributeInjectionPlugin tic) : base(cb, tic) {
+        public AttributeOverloadEmitter(IConstructorBlock constructorBlock, AttributeInjectionPlugin plugin) : base(constructorBlock, plugin) {
         }
 
         ///<inheritdoc />
         public override IEnumerable<string> Generate() {
-            List<string> junk = new List<string>();
+            List<string> lines = new List<string>();
 
-            this.CollectOverloads(junk, this.GetEmitter().GetTypeDefinition());
+            this.CollectOverloads(lines, this.GetEmitter().GetTypeDefinition());
 
-            return junk;
+            return lines;
         }
 
         /// <summary>"classInit" format.</summary>
-        protected override string RenderAttribute(AttributeEntry asp, EntityDeclaration mem, string refJs, string classStatement) {
+        protected override string RenderAttribute(AttributeEntry asp, EntityDeclaration mem, string positionalArguments, string namedArguments) {
             string classInit = asp.GetAlias() ?? asp.GetName();
             // Add extra static items?
-            if (classStatement.Length > 0 && asp.GetArgumentsFormat() != null) {
-                return string.Format(asp.GetArgumentsFormat(), classInit, Keys.FormatOpening(), Keys.FormatSeparator(), refJs, classStatement, Keys.FormatClosing());
+            if (namedArguments.Length > 0 && asp.GetArgumentsFormat() != null) {
+                return string.Format(asp.GetArgumentsFormat(), classInit, Keys.FormatOpening(), Keys.FormatSeparator(), positionalArguments, namedArguments, Keys.FormatClosing());
             }
-            return string.Format(asp.GetFormat(), classInit, Keys.FormatOpening(), Keys.FormatSeparator(), refJs, Keys.FormatClosing());
+            return string.Format(asp.GetFormat(), classInit, Keys.FormatOpening(), Keys.FormatSeparator(), positionalArguments, Keys.FormatClosing());
         }
 
         /// <summary>"classInit" internal format for a member.</summary>
-        protected virtual string BuildMemberName(AttributeEntry asp, EntityDeclaration mem, IMember near) {
+        protected virtual string BuildMemberName(AttributeEntry asp, EntityDeclaration mem, IMember member) {
             string overlStr = mem.Name;
             string classInit = Keys.EmptyInit();
 
-            if (near.Attributes.Count > 0) {
-                var declTyp = near.DeclaringType;
+            if (member.Attributes.Count > 0) {
+                var declTyp = member.DeclaringType;
                 var items = new List<string>();
-                foreach (var attr in near.Attributes) {
+                foreach (var attr in member.Attributes) {
                     if (AttributeHelper.IsAttributeType(attr.AttributeType, Keys.MemberListAttribute())) {
-                        string junkName = attr.PositionalArguments[0].ConstantValue.ToString();
+                        string memberName = attr.PositionalArguments[0].ConstantValue.ToString();
                         // Field?
-                        var fld = declTyp.GetFields(f => f.Name == junkName).FirstOrDefault();
+                        var fld = declTyp.GetFields(f => f.Name == memberName).FirstOrDefault();
                         if (fld != null) {
                             if (fld.IsReadOnly || fld.IsConst) {
-                                throw new EmitterException((AstNode)mem, Keys.ReadOnlyFieldError() + junkName);
+                                throw new EmitterException(mem, Keys.ReadOnlyFieldError() + memberName);
                             }
                             items.Add(Keys.FieldPrefix() + Bridge.Contract.OverloadsCollection.Create(
                                 this.GetEmitter(), fld).GetOverloadName() + Keys.MemberSuffix());
                             continue;
                         }
                         // Property?
-                        var prp = declTyp.GetProperties(f => f.Name == junkName).FirstOrDefault();
+                        var prp = declTyp.GetProperties(f => f.Name == memberName).FirstOrDefault();
                         if (prp != null) {
                             if (!prp.CanSet) {
-                                throw new EmitterException((AstNode)mem, Keys.ReadOnlyPropertyError() + junkName);
+                                throw new EmitterException(mem, Keys.ReadOnlyPropertyError() + memberName);
                             }
                             items.Add(Keys.PropertyPrefix() + Bridge.Contract.OverloadsCollection.Create(
                                 this.GetEmitter(), prp).GetOverloadName() + Keys.MemberSuffix());
                             continue;
                         }
 
-                        throw new EmitterException((AstNode)mem, Keys.MissingMemberError() + junkName);
+                        throw new EmitterException(mem, Keys.MissingMemberError() + memberName);
                     }
                 }
                 if (items.Count > 0) {
@@ -94,52 +94,52 @@ namespace App.Attributes {
         }
 
         /// <summary>Get 'classInit' string block.</summary>
-        protected virtual void CollectOverloads(List<string> jun, TypeDefinition tDef) {
-            var bloc = this.GetConstructorBlock();
-            var aspects = this.GetTranslator().GetAttributeMap();
+        protected virtual void CollectOverloads(List<string> lines, TypeDefinition tDef) {
+            var block = this.GetConstructorBlock();
+            var attributeMap = this.GetTranslator().GetAttributeMap();
             var usedNames = new List<string>();
             var found = new List<AttributeEntry>();
 
             this.FindAttributes(this.GetEmitter().GetTypeDefinition(), tDef, found);
             foreach (var asp in found) {
-                if (this.TryEmitMember(asp, bloc.TypeInfo.TypeDeclaration, usedNames, jun)) {
+                if (this.TryEmitMember(asp, block.TypeInfo.TypeDeclaration, usedNames, lines)) {
                     return;
                 }
             }
 
             foreach (var key in new[] { System.AttributeTargets.Assembly }) {
-                if (aspects.ContainsKey(key) == false) {
+                if (attributeMap.ContainsKey(key) == false) {
                     continue;
                 }
-                var ifs = aspects[key];
-                ifs.Sort((e, f) => e.GetOrder().CompareTo(f.GetOrder()));
-                foreach (var asp in ifs) {
+                var entries = attributeMap[key];
+                entries.Sort((e, f) => e.GetOrder().CompareTo(f.GetOrder()));
+                foreach (var asp in entries) {
                     if (asp.AppliesToInit(this.GetEmitter()) == false) {
                         continue;
                     }
-                    if (this.TryEmitMember(asp, bloc.TypeInfo.TypeDeclaration, usedNames, jun)) {
+                    if (this.TryEmitMember(asp, block.TypeInfo.TypeDeclaration, usedNames, lines)) {
                         return;
                     }
                 }
             }
         }
 
-        protected virtual bool TryAddName(AttributeEntry asp, List<string> jun) {
+        protected virtual bool TryAddName(AttributeEntry asp, List<string> names) {
             if (asp.IsExclusive()) {
-                jun.Add(asp.GetName());
+                names.Add(asp.GetName());
                 return true;
             }
 
-            bool bused = asp.IsUsed();
-            bool bgnopar = asp.IsParameterless();
+            bool used = asp.IsUsed();
+            bool parameterless = asp.IsParameterless();
 
-            if (bused == false || bgnopar) {
-                jun.Add(asp.GetName());
+            if (used == false || parameterless) {
+                names.Add(asp.GetName());
             }
             return false;
         }
 
-        protected virtual bool TryEmitMember(AttributeEntry asp, EntityDeclaration mem, List<string> usedNames, List<string> junk) {
+        protected virtual bool TryEmitMember(AttributeEntry asp, EntityDeclaration mem, List<string> usedNames, List<string> lines) {
             // Don't repeat same aspects:
 
             if (usedNames.Contains(asp.GetName())) {
@@ -151,35 +151,35 @@ namespace App.Attributes {
                     return false;
                 }
 
-                var blocc = this.GetConstructorBlock();
+                var block = this.GetConstructorBlock();
 
-                Dictionary<string, System.Collections.Generic.List<EntityDeclaration>> dict = blocc.StaticBlock ? blocc.TypeInfo.StaticProperties : blocc.TypeInfo.InstanceProperties;
-                var iFaceMembers = new List<System.Tuple<EntityDeclaration, IMember>>();
+                Dictionary<string, System.Collections.Generic.List<EntityDeclaration>> dict = block.StaticBlock ? block.TypeInfo.StaticProperties : block.TypeInfo.InstanceProperties;
+                var members = new List<System.Tuple<EntityDeclaration, IMember>>();
                 foreach (var kvp in dict) {
-                    foreach (var ifacePro in kvp.Value) {
-                        var iMemb = (this.GetEmitter().Resolver.ResolveNode(ifacePro, this.GetEmitter()) as ICSharpCode.NRefactory.Semantics.MemberResolveResult).Member;
-                        bool bData = false;
-                        if (iMemb.Attributes.Count > 0) {
-                            foreach (var attr in iMemb.Attributes) {
+                    foreach (var property in kvp.Value) {
+                        var member = (this.GetEmitter().Resolver.ResolveNode(property, this.GetEmitter()) as ICSharpCode.NRefactory.Semantics.MemberResolveResult).Member;
+                        bool excluded = false;
+                        if (member.Attributes.Count > 0) {
+                            foreach (var attr in member.Attributes) {
                                 if (AttributeHelper.IsAttributeType(attr.AttributeType, Keys.ExcludeAttribute())) {
-                                    bData = true;
+                                    excluded = true;
                                     break;
                                 }
                             }
                         }
-                        if (bData == false) {
-                            iFaceMembers.Add(new System.Tuple<EntityDeclaration, IMember>(ifacePro, iMemb));
+                        if (excluded == false) {
+                            members.Add(new System.Tuple<EntityDeclaration, IMember>(property, member));
                         }
                     }
                 }
 
-                if (iFaceMembers.Count > 0) {
+                if (members.Count > 0) {
                     var buPrefix = new System.Text.StringBuilder();
 
                     buPrefix.Append(Keys.MembersOpening());
-                    for (int i = 0; i < iFaceMembers.Count; i++) {
-                        buPrefix.Append(this.BuildMemberName(asp, iFaceMembers[i].Item1, iFaceMembers[i].Item2));
-                        if (i < iFaceMembers.Count - 1) {
+                    for (int i = 0; i < members.Count; i++) {
+                        buPrefix.Append(this.BuildMemberName(asp, members[i].Item1, members[i].Item2));
+                        if (i < members.Count - 1) {
                             buPrefix.Append(Keys.ListSeparator());
                         }
                     }
@@ -189,7 +189,7 @@ namespace App.Attributes {
                     buPrefix.Append(this.RenderAttribute(asp, null, this.BuildPositionalArguments(asp), this.BuildNamedArguments(asp)));
                     buPrefix.Append(Keys.BlockClosing());
 
-                    junk.Add(buPrefix.ToString());
+                    lines.Add(buPrefix.ToString());
                     this.RequireAspect(asp, null, null);
                 }
                 return true;
