@@ -159,11 +159,11 @@ namespace App.Attributes
                 IField[] fields = context.GetAttributeType().GetFields().ToArray();
                 IProperty[] properties = context.GetAttributeType().GetProperties().ToArray();
                 System.Text.StringBuilder builder = new System.Text.StringBuilder();
-                bool flag = false;
+                bool comma = false;
 
                 foreach (KeyValuePair<string, object> pair in context.GetNamedArguments())
                 {
-                    if (flag)
+                    if (comma)
                     {
                         builder.Append(Metadata.AttributeKeys.GetSeparator());
                     }
@@ -180,7 +180,7 @@ namespace App.Attributes
                     }
 
                     builder.AppendFormat(Metadata.AttributeKeys.GetNamedArgumentFormat(), name, GetEmitter().ToJavaScript(pair.Value));
-                    flag = true;
+                    comma = true;
                 }
 
                 result = builder.ToString();

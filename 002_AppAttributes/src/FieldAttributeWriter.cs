@@ -63,9 +63,9 @@ namespace App.Attributes
         protected virtual void AppendFieldAttributes(List<string> target,
             List<AttributeEntry> attrList, TypeConfigItem node)
         {
-            var methodsList = this.GetTranslator().GetAttributeMap();
+            var attributeMap = this.GetTranslator().GetAttributeMap();
 
-            var code = this.GetEmitter().GetTypeDefinition().FullName;
+            var typeName = this.GetEmitter().GetTypeDefinition().FullName;
 
             var exprs = new List<AttributeItem>();
             
@@ -78,16 +78,16 @@ namespace App.Attributes
 
             AttributeTargets[] targets = new AttributeTargets[] { AttributeTargets.Class, AttributeTargets.Assembly };
 
-            foreach (var target_item in targets)
+            foreach (var targetKind in targets)
             {
-                if (methodsList.ContainsKey(target_item))
+                if (attributeMap.ContainsKey(targetKind))
                 {
-                    var cands = methodsList[target_item];
-                    cands.Sort((a, b) => a.GetOrder().CompareTo(b.GetOrder()));
+                    var entries = attributeMap[targetKind];
+                    entries.Sort((a, b) => a.GetOrder().CompareTo(b.GetOrder()));
 
-                    foreach (var ai in cands)
+                    foreach (var ai in entries)
                     {
-                        if (target_item == AttributeTargets.Class && ai.GetTypeName() != code)
+                        if (targetKind == AttributeTargets.Class && ai.GetTypeName() != typeName)
                         {
                             continue;
                         }
@@ -98,12 +98,12 @@ namespace App.Attributes
                     }
                 }
 
-                if (target_item == AttributeTargets.Class)
+                if (targetKind == AttributeTargets.Class)
                 {
-                    var attrList2 = new List<AttributeEntry>();
-                    this.CollectBaseFieldAttributes(this.GetEmitter().GetTypeDefinition(), node, attrList2);
+                    var baseAttributes = new List<AttributeEntry>();
+                    this.CollectBaseFieldAttributes(this.GetEmitter().GetTypeDefinition(), node, baseAttributes);
 
-                    foreach (var ai in attrList2)
+                    foreach (var ai in baseAttributes)
                     {
                         if (ai.Filter(this.GetEmitter()))
                         {
@@ -126,17 +126,17 @@ namespace App.Attributes
             }
         }
 
-        protected override string RenderAttribute(AttributeEntry ai, EntityDeclaration an, string targetName, string pos)
+        protected override string RenderAttribute(AttributeEntry ai, EntityDeclaration an, string positionalArguments, string namedArguments)
         {
             string attrTypeName = ai.GetAlias() ?? ai.GetName();
             string name = this.currentItem.GetName(this.GetEmitter(), false);
 
-            if (pos.Length > 0 && ai.GetArgumentsFormat() != null)
+            if (namedArguments.Length > 0 && ai.GetArgumentsFormat() != null)
             {
-                return string.Format(ai.GetArgumentsFormat(), attrTypeName, name, Metadata.AttributeKeys.TargetArgument(), targetName, pos);
+                return string.Format(ai.GetArgumentsFormat(), attrTypeName, name, Metadata.AttributeKeys.TargetArgument(), positionalArguments, namedArguments);
             }
 
-            return string.Format(ai.GetFormat(), attrTypeName, name, Metadata.AttributeKeys.TargetArgument(), targetName);
+            return string.Format(ai.GetFormat(), attrTypeName, name, Metadata.AttributeKeys.TargetArgument(), positionalArguments);
         }
 
         protected virtual void CollectBaseFieldAttributes(TypeDefinition typeDf, TypeConfigItem node,
