@@ -52,13 +52,11 @@ namespace App.Attributes
                     List<AttributeEntry> list2 = new List<AttributeEntry>();
                     IMember member = (this.GetEmitter().Resolver.ResolveNode(current, this.GetEmitter()) as MemberResolveResult).Member;
                     this.SetCurrentMember(member);
-                    bool flag = member.Attributes.Count > 0;
-                    if (flag)
+                    if (member.Attributes.Count > 0)
                     {
                         foreach (IAttribute current2 in member.Attributes)
                         {
-                            bool flag2 = AttributeHelper.IsPropertyAspect(current2.AttributeType) || AttributeHelper.IsMemberAspect(current2.AttributeType);
-                            if (flag2)
+                            if (AttributeHelper.IsPropertyAspect(current2.AttributeType) || AttributeHelper.IsMemberAspect(current2.AttributeType))
                             {
                                 string name = current.Name;
                                 AttributeEntry item = AttributeHelper.CreateEntry(current2, this.GetEmitter(), base.GetTranslator(), AttributeTargets.Property, name);
@@ -66,8 +64,7 @@ namespace App.Attributes
                             }
                         }
                     }
-                    bool flag3 = current.HasModifier(Modifiers.Override);
-                    if (flag3)
+                    if (current.HasModifier(Modifiers.Override))
                     {
                         this.CollectPropertyAttributes(this.GetEmitter().GetBaseTypeDefinition(), current, list2);
                     }
@@ -95,33 +92,28 @@ namespace App.Attributes
             for (int i = 0; i < array.Length; i++)
             {
                 AttributeTargets attributeTargets = array[i];
-                bool flag = attributeMap.ContainsKey(attributeTargets);
-                if (flag)
+                if (attributeMap.ContainsKey(attributeTargets))
                 {
                     List<AttributeEntry> list2 = attributeMap[attributeTargets];
                     list2.Sort((AttributeEntry x, AttributeEntry y) => x.GetOrder().CompareTo(y.GetOrder()));
                     foreach (AttributeEntry current2 in list2)
                     {
-                        bool flag2 = attributeTargets != AttributeTargets.Class || !(current2.GetTypeName() != fullName);
-                        if (flag2)
+                        if (attributeTargets != AttributeTargets.Class || current2.GetTypeName() == fullName)
                         {
-                            bool flag3 = current2.AppliesToMembers(this.GetEmitter()) || current2.AppliesToProperties(this.GetEmitter());
-                            if (flag3)
+                            if (current2.AppliesToMembers(this.GetEmitter()) || current2.AppliesToProperties(this.GetEmitter()))
                             {
                                 this.TryAddAttribute(list, current2, declaration);
                             }
                         }
                     }
                 }
-                bool flag4 = attributeTargets == AttributeTargets.Class;
-                if (flag4)
+                if (attributeTargets == AttributeTargets.Class)
                 {
                     List<AttributeEntry> list3 = new List<AttributeEntry>();
                     this.CollectBaseAttributes(this.GetEmitter().GetTypeDefinition(), declaration, list3);
                     foreach (AttributeEntry current3 in list3)
                     {
-                        bool flag5 = current3.AppliesToMembers(this.GetEmitter()) || current3.AppliesToProperties(this.GetEmitter());
-                        if (flag5)
+                        if (current3.AppliesToMembers(this.GetEmitter()) || current3.AppliesToProperties(this.GetEmitter()))
                         {
                             this.TryAddAttribute(list, current3, declaration);
                         }
@@ -133,16 +125,13 @@ namespace App.Attributes
 
         private void TryAddAttribute(List<AttributeItem> items, AttributeEntry entry, EntityDeclaration declaration)
         {
-            bool flag = entry.AppliesToProperties(this.GetEmitter());
-            if (flag)
+            if (entry.AppliesToProperties(this.GetEmitter()))
             {
                 this.SetIsSetter(false);
-                AttributeItem item = this.CreateAttribute(entry, declaration, new bool?(false));
-                bool flag2 = item != null;
-                if (flag2)
+                AttributeItem item = this.CreateAttribute(entry, declaration, false);
+                if (item != null)
                 {
-                    bool flag3 = item.GetCode() != null && item.GetCode().Length > 0;
-                    if (flag3)
+                    if (item.GetCode() != null && item.GetCode().Length > 0)
                     {
                         items.Add(item);
                     }
@@ -151,11 +140,9 @@ namespace App.Attributes
             else
             {
                 AttributeItem item2 = this.CreateAttribute(entry, declaration, null);
-                bool flag4 = item2 != null;
-                if (flag4)
+                if (item2 != null)
                 {
-                    bool flag5 = item2.GetCode() != null && item2.GetCode().Length > 0;
-                    if (flag5)
+                    if (item2.GetCode() != null && item2.GetCode().Length > 0)
                     {
                         items.Add(item2);
                     }
@@ -187,18 +174,15 @@ namespace App.Attributes
 
         protected override string RenderAttribute(AttributeEntry entry, EntityDeclaration declaration, string positionalArguments, string namedArguments)
         {
-            bool flag = entry.AppliesToProperties(this.GetEmitter());
             string result;
-            if (flag)
+            if (entry.AppliesToProperties(this.GetEmitter()))
             {
                 result = this.FormatPropertyTemplate(entry, declaration, positionalArguments, namedArguments);
             }
             else
             {
                 string arg = entry.GetAlias() ?? entry.GetName();
-                string entityName = this.GetEmitter().GetEntityName(this.GetCurrentMember());
-                bool flag2 = namedArguments.Length > 0 && entry.GetArgumentsFormat() != null;
-                if (flag2)
+                if (namedArguments.Length > 0 && entry.GetArgumentsFormat() != null)
                 {
                     result = string.Format(entry.GetArgumentsFormat(), new object[]
 					{
@@ -225,19 +209,16 @@ namespace App.Attributes
 
         protected virtual void CollectBaseAttributes(TypeDefinition type, EntityDeclaration declaration, List<AttributeEntry> entries)
         {
-            bool flag = type.CustomAttributes.Count > 0;
-            if (flag)
+            if (type.CustomAttributes.Count > 0)
             {
                 TypeDefinition typeDefinition = this.GetEmitter().GetTypeDefinition();
                 string text = declaration.Name;
                 foreach (CustomAttribute current in type.CustomAttributes)
                 {
-                    bool flag2 = AttributeHelper.IsPropertyAspect(current.AttributeType, this.GetEmitter()) || AttributeHelper.IsMemberAspect(current.AttributeType, this.GetEmitter());
-                    if (flag2)
+                    if (AttributeHelper.IsPropertyAspect(current.AttributeType, this.GetEmitter()) || AttributeHelper.IsMemberAspect(current.AttributeType, this.GetEmitter()))
                     {
                         AttributeEntry item = AttributeHelper.CreateEntry(current, this.GetEmitter(), base.GetTranslator(), AttributeTargets.Property, text);
-                        bool flag3 = typeDefinition.FullName == type.FullName || item.GetVisibility() == Visibility.Global || (item.GetVisibility() == Visibility.Local && declaration.HasModifier(Modifiers.Override));
-                        if (flag3)
+                        if (typeDefinition.FullName == type.FullName || item.GetVisibility() == Visibility.Global || (item.GetVisibility() == Visibility.Local && declaration.HasModifier(Modifiers.Override)))
                         {
                             entries.Add(item);
                         }
@@ -245,8 +226,7 @@ namespace App.Attributes
                 }
             }
             type = this.GetEmitter().GetBaseTypeDefinition(type);
-            bool flag4 = type != null;
-            if (flag4)
+            if (type != null)
             {
                 this.CollectBaseAttributes(type, declaration, entries);
             }
@@ -255,18 +235,15 @@ namespace App.Attributes
         protected virtual void CollectPropertyAttributes(TypeDefinition type, EntityDeclaration declaration, List<AttributeEntry> entries)
         {
             PropertyDefinition propertyDefinition = type.Properties.FirstOrDefault((PropertyDefinition property) => property.Name == declaration.Name);
-            bool flag = propertyDefinition != null && propertyDefinition.CustomAttributes.Count > 0;
-            if (flag)
+            if (propertyDefinition != null && propertyDefinition.CustomAttributes.Count > 0)
             {
                 foreach (CustomAttribute current in propertyDefinition.CustomAttributes)
                 {
-                    bool flag2 = AttributeHelper.IsPropertyAspect(current.AttributeType, this.GetEmitter()) || AttributeHelper.IsMemberAspect(current.AttributeType, this.GetEmitter());
-                    if (flag2)
+                    if (AttributeHelper.IsPropertyAspect(current.AttributeType, this.GetEmitter()) || AttributeHelper.IsMemberAspect(current.AttributeType, this.GetEmitter()))
                     {
                         string text = declaration.Name;
                         AttributeEntry item = AttributeHelper.CreateEntry(current, this.GetEmitter(), base.GetTranslator(), AttributeTargets.Property, text);
-                        bool flag3 = item.GetVisibility() != Visibility.None;
-                        if (flag3)
+                        if (item.GetVisibility() != Visibility.None)
                         {
                             entries.Add(item);
                         }
@@ -283,12 +260,10 @@ namespace App.Attributes
                 methodDefinition = propertyDefinition.GetMethod ?? propertyDefinition.SetMethod;
             }
             MethodDefinition methodDefinition2 = methodDefinition;
-            bool flag4 = propertyDefinition != null && methodDefinition2.IsVirtual && methodDefinition2.IsNewSlot;
-            if (!flag4)
+            if (!(propertyDefinition != null && methodDefinition2.IsVirtual && methodDefinition2.IsNewSlot))
             {
                 type = this.GetEmitter().GetBaseTypeDefinition(type);
-                bool flag5 = type != null;
-                if (flag5)
+                if (type != null)
                 {
                     this.CollectPropertyAttributes(type, declaration, entries);
                 }
@@ -304,8 +279,7 @@ namespace App.Attributes
         public override IEnumerable<string> Generate()
         {
             List<string> list = new List<string>();
-            bool flag = !this.GetConstructorBlock().StaticBlock;
-            if (flag)
+            if (!this.GetConstructorBlock().StaticBlock)
             {
                 this.AppendTypeInjectors(list, this.GetEmitter().GetTypeDefinition());
             }
@@ -344,11 +318,9 @@ namespace App.Attributes
             foreach (AttributeEntry current in list)
             {
                 AttributeItem item = this.CreateAttribute(current, block.TypeInfo.TypeDeclaration, null);
-                bool flag = item != null;
-                if (flag)
+                if (item != null)
                 {
-                    bool flag2 = item.GetCode() != null && item.GetCode().Length > 0;
-                    if (flag2)
+                    if (item.GetCode() != null && item.GetCode().Length > 0)
                     {
                         list2.Add(item);
                     }
@@ -361,22 +333,18 @@ namespace App.Attributes
             for (int i = 0; i < array.Length; i++)
             {
                 AttributeTargets attributeTargets = array[i];
-                bool flag3 = attributeMap.ContainsKey(attributeTargets);
-                if (flag3)
+                if (attributeMap.ContainsKey(attributeTargets))
                 {
                     List<AttributeEntry> list3 = attributeMap[attributeTargets];
                     list3.Sort((AttributeEntry x, AttributeEntry y) => x.GetOrder().CompareTo(y.GetOrder()));
                     foreach (AttributeEntry current2 in list3)
                     {
-                        bool flag4 = current2.AppliesToTypes(this.GetEmitter());
-                        if (flag4)
+                        if (current2.AppliesToTypes(this.GetEmitter()))
                         {
                             AttributeItem item2 = this.CreateAttribute(current2, block.TypeInfo.TypeDeclaration, null);
-                            bool flag5 = item2 != null;
-                            if (flag5)
+                            if (item2 != null)
                             {
-                                bool flag6 = item2.GetCode() != null && item2.GetCode().Length > 0;
-                                if (flag6)
+                                if (item2.GetCode() != null && item2.GetCode().Length > 0)
                                 {
                                     list2.Add(item2);
                                 }
@@ -390,17 +358,14 @@ namespace App.Attributes
 
         protected virtual void CollectTypeAttributes(TypeDefinition type, TypeDefinition target, List<AttributeEntry> entries)
         {
-            bool flag = type.CustomAttributes.Count > 0;
-            if (flag)
+            if (type.CustomAttributes.Count > 0)
             {
                 foreach (CustomAttribute current in type.CustomAttributes)
                 {
-                    bool flag2 = AttributeHelper.IsTypeAspect(current.AttributeType, this.GetEmitter());
-                    if (flag2)
+                    if (AttributeHelper.IsTypeAspect(current.AttributeType, this.GetEmitter()))
                     {
                         AttributeEntry item = AttributeHelper.CreateEntry(current, this.GetEmitter(), this.GetTranslator(), AttributeTargets.Class, target.FullName);
-                        bool flag3 = type.FullName == target.FullName || item.GetVisibility() == Visibility.Global || item.GetVisibility() == Visibility.Local;
-                        if (flag3)
+                        if (type.FullName == target.FullName || item.GetVisibility() == Visibility.Global || item.GetVisibility() == Visibility.Local)
                         {
                             entries.Add(item);
                         }
@@ -408,8 +373,7 @@ namespace App.Attributes
                 }
             }
             type = this.GetEmitter().GetBaseTypeDefinition(type);
-            bool flag4 = type != null;
-            if (flag4)
+            if (type != null)
             {
                 this.CollectTypeAttributes(type, target, entries);
             }
@@ -586,22 +550,19 @@ namespace App.Attributes
 
         protected virtual IEnumerable<string> CollectInjectors(IConstructorBlock block)
         {
-            bool flag = !this.IsEmitterEnabled(block.Emitter);
             IEnumerable<string> result;
-            if (flag)
+            if (!this.IsEmitterEnabled(block.Emitter))
             {
                 result = new string[0];
             }
             else
             {
-                bool flag2 = this.cachedKey != block.TypeInfo.Key + block.StaticBlock.ToString();
-                if (flag2)
+                if (this.cachedKey != block.TypeInfo.Key + block.StaticBlock.ToString())
                 {
                     this.cachedKey = block.TypeInfo.Key + block.StaticBlock.ToString();
                     this.cachedInjectors = null;
                 }
-                bool flag3 = this.cachedInjectors != null;
-                if (flag3)
+                if (this.cachedInjectors != null)
                 {
                     result = this.cachedInjectors;
                 }
@@ -616,13 +577,13 @@ namespace App.Attributes
                         this.SetSeenAssemblies(new HashSet<string>());
                         this.SetAssemblyFullName(assemblyDefinition.FullName);
                     }
-                    IEnumerable<string> enumerable = new MethodAttributeWriter(block, this).Generate();
-                    IEnumerable<string> enumerable2 = new MemberAttributeEmitter(block, this).Generate();
-                    IEnumerable<string> enumerable3 = new PropertyInjector(block, this).Generate();
-                    IEnumerable<string> enumerable4 = new FieldAttributeWriter(block, this).Generate();
-                    IEnumerable<string> enumerable5 = new TypeInjector(block, this).Generate();
-                    IEnumerable<string> enumerable6 = new AttributeOverloadEmitter(block, this).Generate();
-                    this.cachedInjectors = enumerable.Concat(enumerable5).Concat(enumerable2).Concat(enumerable3).Concat(enumerable4).Concat(enumerable6);
+                    IEnumerable<string> parameterLines = new MethodAttributeWriter(block, this).Generate();
+                    IEnumerable<string> methodLines = new MemberAttributeEmitter(block, this).Generate();
+                    IEnumerable<string> propertyLines = new PropertyInjector(block, this).Generate();
+                    IEnumerable<string> fieldLines = new FieldAttributeWriter(block, this).Generate();
+                    IEnumerable<string> typeLines = new TypeInjector(block, this).Generate();
+                    IEnumerable<string> initLines = new AttributeOverloadEmitter(block, this).Generate();
+                    this.cachedInjectors = parameterLines.Concat(typeLines).Concat(methodLines).Concat(propertyLines).Concat(fieldLines).Concat(initLines);
                     result = this.cachedInjectors;
                 }
             }
@@ -631,13 +592,11 @@ namespace App.Attributes
 
         protected virtual void CollectAssemblyAttributes(IEmitter emitter, AssemblyDefinition assembly)
         {
-            bool flag = assembly.HasCustomAttributes && this.IsEmitterEnabled(emitter);
-            if (flag)
+            if (assembly.HasCustomAttributes && this.IsEmitterEnabled(emitter))
             {
                 foreach (CustomAttribute current in assembly.CustomAttributes)
                 {
-                    bool flag2 = AttributeHelper.IsAssemblyAspect(current.AttributeType, emitter);
-                    if (flag2)
+                    if (AttributeHelper.IsAssemblyAspect(current.AttributeType, emitter))
                     {
                         AttributeIndex index = this.GetAttributeMap();
                         List<AttributeEntry> list;
